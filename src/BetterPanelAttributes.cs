@@ -143,7 +143,7 @@ internal sealed class BetterPanelAttributes : GH_ComponentAttributes
 			PanelQueryOptions options = session.Options;
 			Control(graphics, _search, string.IsNullOrEmpty(options.Search) ? "Search / > 800…" : options.Search!, small, trim, !string.IsNullOrEmpty(options.Search));
 			Control(graphics, _type, CanvasMenu.TypeHint(result, options) + " ▾", small, trim, options.TypeName is not null || options.OnlyInvalid);
-			Control(graphics, _sort, options.SortMode == PanelSortMode.Source ? "Src ▾" : options.SortMode == PanelSortMode.Ascending ? "↑ ▾" : "↓ ▾", small, trim, options.SortMode != PanelSortMode.Source);
+			Control(graphics, _sort, options.SortMode == PanelSortMode.SourceOrder ? "Src ▾" : options.SortMode == PanelSortMode.Ascending ? "↑ ▾" : "↓ ▾", small, trim, options.SortMode != PanelSortMode.SourceOrder);
 			Control(graphics, _branch, Short(options.BranchPath ?? "Paths", 80) + " ▾", mono, trim, options.BranchPath is not null);
 			DrawViewAction(graphics, _jump, false);
 			DrawViewAction(graphics, _reset, true);
@@ -175,7 +175,7 @@ internal sealed class BetterPanelAttributes : GH_ComponentAttributes
 		_shown = 0;
 		float y = _list.Y;
 		string? lastPath = null;
-		bool grouped = PanelOwner.Session.Options.SortMode == PanelSortMode.Source;
+		bool grouped = PanelOwner.Session.Options.SortMode == PanelSortMode.SourceOrder;
 		bool showType = result.Statistics.TypeCounts.Count > 1 || PanelOwner.Session.Options.OnlyInvalid;
 		using StringFormat valueTrim = new(trim) { Alignment = StringAlignment.Far };
 		// This clamps against RowIds.Count - 1 rather than MaximumOffset, because _shown was just

@@ -362,7 +362,7 @@ public sealed class PanelInspector : Form
         _address.Text = Abbreviate(row.Path, 48) + " [" + row.OriginalIndex + "]   ·   " + Abbreviate(row.TypeName, 24) +
             (row.IsValid ? string.Empty : "   ·   invalid");
         _address.ToolTip = row.Path + " [" + row.OriginalIndex + "]   ·   " + row.TypeName;
-        _detail.Text = _session.GetDisplayValue(row);
+        _detail.Text = _session.GetDisplayValue(_detailSnapshot, _selectedSourcePosition);
         _copy.Enabled = true;
     }
 
