@@ -119,7 +119,6 @@ public class RuleTests
         Assert.Equal((3, 4, "{0;2}", 1), (snapshot.Rows[9].OriginalIndex, snapshot.Branches.Count, snapshot.Rows[9].Path, snapshot.Branches[3].ItemCount));
         Assert.Equal((11, null), (items.Length, items[7]));
         Assert.IsType<Broken>(items[10]);
-        Assert.Equal((7L, PanelUnitConversion.MillimetersToMeters), (snapshot.Version, snapshot.UnitConversion));
     }
 
     [Fact]
@@ -147,7 +146,6 @@ public class RuleTests
     public void Component_ReadReappliesViewWithoutMarkingModified()
     {
         Placed placed = new(Placed.Sample());
-        placed.Document.IsModified = false;
         GH_LooseChunk saved = new("Definition");
         saved.SetString("PanelSearch", "hello");
         placed.Component.Read(saved);

@@ -66,6 +66,7 @@ namespace Grasshopper.GUI.Canvas
         protected override void OnMouseDown(MouseEventArgs e)
         {
             Focus();
+            HideTooltip();
             if (e.Button == MouseButtons.Right)
             {
                 GH_DocumentObject target = Document?.Objects.LastOrDefault(obj => obj.Attributes.Bounds.Contains(Viewport.UnprojectPoint(e.Location)));
@@ -115,6 +116,15 @@ namespace Grasshopper.GUI.Canvas
             return response;
         }
 
+        /// <summary>Also when the pointer leaves for the tooltip itself, so it never hides the canvas.</summary>
+        protected override void OnMouseLeave(EventArgs e) => HideTooltip();
+
+        private void HideTooltip()
+        {
+            _tip = string.Empty;
+            _tooltip.Hide(this);
+        }
+
         private IGH_Attributes Hit(PointF point) =>
             Document?.Objects.Select(obj => obj.Attributes).LastOrDefault(attributes => attributes.Bounds.Contains(point));
 
@@ -125,9 +135,9 @@ namespace Grasshopper.GUI.Canvas
             Hit(point)?.SetupTooltip(point, args);
             string tip = string.Join("\n", new[] { args.Title, args.Text, args.Description }.Where(text => !string.IsNullOrEmpty(text)));
             if (tip == _tip) return;
+            HideTooltip();
             _tip = tip;
-            if (tip.Length == 0) _tooltip.Hide(this);
-            else _tooltip.Show(tip, this, location.X + 16, location.Y + 16);
+            if (tip.Length > 0) _tooltip.Show(tip, this, location.X + 16, location.Y + 16);
         }
     }
 }

@@ -79,8 +79,6 @@ namespace Grasshopper.Kernel.Attributes
 
     public class GH_LinkedParamAttributes : GH_Attributes<IGH_Param>
     {
-        public GH_LinkedParamAttributes(IGH_Param owner, IGH_Attributes parent) : base(owner) { Parent = parent; }
-
-        public IGH_Attributes Parent { get; }
+        public GH_LinkedParamAttributes(IGH_Param owner, IGH_Attributes parent) : base(owner) { }
     }
 }

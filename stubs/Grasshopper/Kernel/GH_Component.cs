@@ -30,7 +30,7 @@ namespace Grasshopper.Kernel
 
         public int AddGenericParameter(string name, string nickname, string description, GH_ParamAccess access)
         {
-            _params.Add(new GH_Param(name, nickname, description, access));
+            _params.Add(new GH_Param());
             return _params.Count - 1;
         }
 

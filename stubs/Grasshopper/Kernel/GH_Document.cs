@@ -14,7 +14,7 @@ namespace Grasshopper.Kernel
         private readonly List<Tuple<GH_DocumentObject, GH_LooseChunk>> _undo = new List<Tuple<GH_DocumentObject, GH_LooseChunk>>();
 
         public List<GH_DocumentObject> Objects { get; } = new List<GH_DocumentObject>();
-        public bool IsModified { get; set; }
+        public bool IsModified { get; private set; }
         public event EventHandler ModifiedChanged;
         public event EventHandler SolutionEnd;
 

@@ -16,17 +16,11 @@ namespace Grasshopper.Kernel
         protected GH_DocumentObject(string name, string nickname, string description, string category, string subCategory)
         {
             Name = name;
-            NickName = nickname;
             Description = description;
-            Category = category;
-            SubCategory = subCategory;
         }
 
         public string Name { get; }
-        public string NickName { get; }
         public string Description { get; }
-        public string Category { get; }
-        public string SubCategory { get; }
         public abstract Guid ComponentGuid { get; }
         public virtual GH_Exposure Exposure => GH_Exposure.primary;
         protected virtual Bitmap Icon => null;

@@ -14,7 +14,7 @@ namespace Grasshopper.Kernel.Types
     public abstract class GH_Goo<T> : IGH_Goo
     {
         protected GH_Goo(T value) { Value = value; }
-        public T Value { get; set; }
+        public T Value { get; }
         public virtual bool IsValid => true;
         public abstract string TypeName { get; }
         public override string ToString() => Value?.ToString();
