@@ -10,7 +10,7 @@ public sealed class BetterGhPanelInfo : GH_AssemblyInfo
     public override string Name => "better-gh-panel";
     public override string Description => "Fast tree inspection, filtering, sorting and statistics for Grasshopper.";
     /// <summary>
-    /// Each read builds a new bitmap.
+    /// The same shared bitmap as the component icon; see PanelIcon.Create.
     /// </summary>
     public override Bitmap Icon => PanelIcon.Create();
     /// <summary>

@@ -2,7 +2,11 @@ namespace BetterGhPanel.Core
 {
     public sealed class PanelQueryOptions
     {
-        public string Search { get; set; }
+        /// <summary>
+        /// Empty, not null, by default, as files and text boxes give it back, so an unchanged view
+        /// compares equal.
+        /// </summary>
+        public string Search { get; set; } = "";
         public string TypeName { get; set; }
         public string BranchPath { get; set; }
         /// <summary>

@@ -152,6 +152,9 @@ public class RuleTests
         placed.Settle();
         Assert.Equal("hello", placed.Options.Search);
         Assert.False(placed.Document.IsModified);
+        placed.Component.Read(new GH_LooseChunk("Definition"));
+        placed.Click("_reset");
+        Assert.False(placed.Document.IsModified);
         placed.Choose("_sort", 1);
         Assert.True(placed.Document.IsModified);
     }
