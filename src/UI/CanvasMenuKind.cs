@@ -1,15 +1,3 @@
-using BetterGhPanel.Core;
-using Eto.Drawing;
-using Eto.Forms;
-using Grasshopper.GUI.Canvas;
-using Rhino.Geometry;
-using GhColor = System.Drawing.Color;
-using GhPoint = System.Drawing.PointF;
-using GhRectangle = System.Drawing.RectangleF;
-using Grasshopper;
-using System;
-using System.Windows.Forms;
-
 namespace BetterGhPanel.UI
 {
     /// <summary>
