@@ -147,19 +147,19 @@ internal sealed class VirtualRowView : Drawable
 	{
 		var g = e.Graphics;
 		int viewportWidth = Math.Max(1, Width - ScrollWidth),
-			index = Math.Min(180, Math.Max(120, viewportWidth / 5)),
-			kind = 72,
-			value = 115,
-			valueX = index + kind + value,
+			branchWidth = Math.Min(180, Math.Max(120, viewportWidth / 5)),
+			indexWidth = 72,
+			typeWidth = 115,
+			valueX = branchWidth + indexWidth + typeWidth,
 			displayedRows = VisibleRowCount + 1;
 		g.FillRectangle(Colors.White, 0, 0, Width, Height);
 		g.FillRectangle(Sage, 0, 0, viewportWidth, HeaderHeight);
-		DrawCell(g, "BRANCH", 0, 0, index, HeaderHeight, true);
-		DrawCell(g, "INDEX", index, 0, kind, HeaderHeight, true);
-		DrawCell(g, "TYPE", index + kind, 0, value, HeaderHeight, true);
+		DrawCell(g, "BRANCH", 0, 0, branchWidth, HeaderHeight, true);
+		DrawCell(g, "INDEX", branchWidth, 0, indexWidth, HeaderHeight, true);
+		DrawCell(g, "TYPE", branchWidth + indexWidth, 0, typeWidth, HeaderHeight, true);
 		DrawCell(g, "VALUE", valueX, 0, viewportWidth - valueX, HeaderHeight, true);
 		if (_result is null || Count == 0) g.DrawText(_font, Muted, 18, HeaderHeight + 24, _result is null ? "Connect a tree to inspect its data." : "No items match this view. Reset or adjust the filters.");
-		else for (int row = Math.Min(Count, _first + displayedRows), position = _first; position < row; position++)
+		else for (int end = Math.Min(Count, _first + displayedRows), position = _first; position < end; position++)
 		{
 				var item = _result.Snapshot.Rows[_result.RowIds[position]];
 				int top = HeaderHeight + (position - _first) * RowHeight;
@@ -167,9 +167,9 @@ internal sealed class VirtualRowView : Drawable
 				// scrolling.
 				if (item.Id == _selectedId) g.FillRectangle(Sage, 0, top, viewportWidth, RowHeight);
 				else if ((position & 1) != 0) g.FillRectangle(Color.FromArgb(248, 250, 247), 0, top, viewportWidth, RowHeight);
-				DrawCell(g, item.Path, 0, top, index, RowHeight, false);
-				DrawCell(g, item.OriginalIndex.ToString(), index, top, kind, RowHeight, false);
-				DrawCell(g, item.TypeName, index + kind, top, value, RowHeight, false);
+				DrawCell(g, item.Path, 0, top, branchWidth, RowHeight, false);
+				DrawCell(g, item.OriginalIndex.ToString(), branchWidth, top, indexWidth, RowHeight, false);
+				DrawCell(g, item.TypeName, branchWidth + indexWidth, top, typeWidth, RowHeight, false);
 				DrawCell(g, item.DisplayValue, valueX, top, viewportWidth - valueX, RowHeight, false);
 				if (!item.IsValid) g.FillRectangle(Color.FromArgb(191, 95, 59), 0, top + 3, 3, 22);
 			}
