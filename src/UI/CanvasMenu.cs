@@ -85,8 +85,8 @@ sealed class CanvasMenu
         {
             // The units menu opens upward above its anchor, with as many rows as fit between the
             // anchor and the panel top.
-            int units_visible = Math.Max(2, Math.Min(Count, (int)((anchor.Top - panel.Top - 31) / 20))) * 20;
-            Bounds = new RectangleF(panel.Right - width - 9, anchor.Top - units_visible - 2, width, units_visible);
+            int height = Math.Max(2, Math.Min(Count, (int)((anchor.Top - panel.Top - 31) / 20))) * 20;
+            Bounds = new RectangleF(panel.Right - width - 9, anchor.Top - height - 2, width, height);
             Offset = Math.Max(0, Math.Min(Math.Max(0, Count - Visible), Offset));
             return;
         }
@@ -102,13 +102,13 @@ sealed class CanvasMenu
     {
         index = -1;
         if (!Bounds.Contains(point)) { Close(); return false; }
-        int visible = (int)((point.Y - Bounds.Y) / 20);
+        int row = (int)((point.Y - Bounds.Y) / 20);
         // A click on the paging row pages back on its left half and forward on its right half,
         // then reports no selection.
-        if (Count > Visible && visible >= Visible)
+        if (Count > Visible && row >= Visible)
             Offset = Math.Max(0, Math.Min(Count - Visible, Offset + (point.X < Bounds.X + Bounds.Width / 2 ? -Visible : Visible)));
         else {
-            index = Offset + visible;
+            index = Offset + row;
             return index >= 0 && index < Count;
         }
         return false;
