@@ -93,7 +93,7 @@ namespace BetterGhPanel.Runtime
                 || _options.SortMode != next.SortMode;
             _options = next;
             // The revision increments on every update, changed or not.
-            long revision = ++QueryRevision;
+            QueryRevision++;
 
             if (changed)
                 QueryChanged?.Invoke(this, EventArgs.Empty);

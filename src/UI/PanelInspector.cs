@@ -207,7 +207,7 @@ public sealed class PanelInspector : Form
     {
         if (_closed || _updating) return;
         _debounce.Stop();
-        var options = _session.Options.Clone();
+        var options = _session.Options;
         options.Search = _search.Text ?? string.Empty;
         // Any index outside 1.._typeNames.Length, including "All types", means no type filter.
         options.TypeName = _types.SelectedIndex > 0 && _types.SelectedIndex <= _typeNames.Length
