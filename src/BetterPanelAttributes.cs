@@ -252,8 +252,8 @@ internal sealed class BetterPanelAttributes : GH_ComponentAttributes
 		// The footer shows one status in this order: error, then busy, then the copy notice, then
 		// the visible range. For example, offset 20, 15 rows shown and 100 in total reads
 		// "21–35/100".
-		string visible = session.Error is not null ? "Query failed: " + Short(session.Error, 150) : session.IsBusy ? "Updating…" : DateTime.UtcNow < _copiedUntil ? "Value copied" : $"{(Count == 0 ? 0 : _offset + 1):N0}–{Math.Min(Count, _offset + _shown):N0}/{Count:N0} · {scope}";
-		Text(g, visible, small, Muted, new RectangleF(_footer.X, _footer.Y + BranchHeight, _trim.Left - _footer.X - 6, 14), trim);
+		string status = session.Error is not null ? "Query failed: " + Short(session.Error, 150) : session.IsBusy ? "Updating…" : DateTime.UtcNow < _copiedUntil ? "Value copied" : $"{(Count == 0 ? 0 : _offset + 1):N0}–{Math.Min(Count, _offset + _shown):N0}/{Count:N0} · {scope}";
+		Text(g, status, small, Muted, new RectangleF(_footer.X, _footer.Y + BranchHeight, _trim.Left - _footer.X - 6, 14), trim);
 		TreeToolIcons.Draw(g, _trim, TreeToolIcons.Trim, PanelOwner.TrimDepth > 0);
 		TreeToolIcons.Draw(g, _simplify, TreeToolIcons.Simplify, PanelOwner.SimplifyTree);
 		TreeToolIcons.Draw(g, _flatten, TreeToolIcons.Flatten, PanelOwner.FlattenTree);
